@@ -1590,6 +1590,7 @@ namespace DorleRa
                 //<- Did the PP license file load successfully?
                 if (bSuccess == true && bLoadSuccess == true)
                 {
+                    DMAnalytics.SetTrait(DMAnalytics.Traits.ppLicenseId, pp.LicenseID.ToString());
                     string s = "\n\n" + pp.Customer.CompanyName;
                     s = s + "\n" + pp.QuantityOrdered + DMUtil.MakePlural(pp.QuantityOrdered, " License", " Licenses");
 
@@ -1744,10 +1745,12 @@ namespace DorleRa
             // use the CryptoLicensing path.
             if (cl.Status == LogicNP.CryptoLicensing.LicenseStatus.Valid)
             {
+                DMAnalytics.SetTrait(DMAnalytics.Traits.cryptoLicenseId, cl.LicenseCode);
                 string sHSContactID = cl.GetUserDataFieldValue("HSContactID", "#");
                 if (sHSContactID != null && sHSContactID != "")
                 {
                     DMUtil.RegPut("HSContactID", sHSContactID);
+                    DMAnalytics.HSContactID = sHSContactID;
                 }
 
                 //<- Clear Protection Plus License now with new key
