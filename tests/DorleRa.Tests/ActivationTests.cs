@@ -35,7 +35,7 @@ namespace DorleRa.Tests
                 Dialogs dialogs = Activate(Dialogs.Type("textLicenseCode", "12345", "Activate"),
                     Dialogs.Click("Request activation password"), Dialogs.Click("Cancel"));
                 Assert.Contains("Activation Password Needed", dialogs.Seen[1]);
-                Assert.Equal(new[] { "http://www.vendor.example/license/electrical.html" }, browser.Opened);
+                Assert.Equal(new[] { "http://www.vendor.example/license/electrical.html" }, browser.Opened(1));
             }
 
             Dialogs failed = Activate(form =>

@@ -21,7 +21,7 @@ namespace DorleRa.Tests
                     "https://www.vendor.example/products/electrical/index.html",
                     "https://www.vendor.example/products/hvac/index.html",
                     "mailto:support@vendor.example?subject=Help%20me&body=Body%20text"
-                }, browser.Opened);
+                }, browser.Opened(3));
             }
         }
 

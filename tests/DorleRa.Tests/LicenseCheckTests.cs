@@ -48,7 +48,7 @@ namespace DorleRa.Tests
         public void UnreadablePPLicenceFallsBackToTheSafetyLicenceWhichIsRefusedEveryTime()
         {
             DMLicense.Load(Program);
-            File.WriteAllText(PPLicenseFile, "not a licence");
+            WriteFile(PPLicenseFile, "not a licence");
             using (var browser = new Browser())
             using (var dialogs = new Dialogs(Dialogs.Click("Ask for help"), Dialogs.Click("Close")))
             {
@@ -57,7 +57,22 @@ namespace DorleRa.Tests
 
                 Assert.Equal(2, dialogs.Seen.Count);
                 Assert.All(dialogs.Seen, d => Assert.Contains("Safety License Has Expired", d));
-                Assert.Contains("Loading%20Error", browser.Opened[0]);
+                Assert.Contains("Loading%20Error", browser.Opened(1)[0]);
+            }
+        }
+
+        [Fact]
+        public void SafetyLicenceReplacesAStoredCodeAndIsStillRefused()
+        {
+            StoreCode("ABCD-1234");
+            DMLicense.SetFallbackLicense(Program);
+            Assert.NotEqual("ABCD-1234", StoredCode());
+            Assert.NotNull(StoredCode());
+
+            using (var dialogs = new Dialogs(Dialogs.Click("Close")))
+            {
+                Assert.False(DMLicense.UseFallbackLicense(Program, ReleaseDate, "Error refreshing your license.", "Refresh Error"));
+                Assert.Contains("Safety License Has Expired", dialogs.All);
             }
         }
 

@@ -17,9 +17,14 @@ namespace DorleRa.Tests
         }
 
         [Fact]
-        public void RemoveLicenceCommandLeavesNothingStored()
+        public void ExpiredLicenceDropsThePPLicenceAndRemoveLeavesNothingStored()
         {
             StoreCode("ABCD-1234");
+            WriteFile(PPLicenseFile, "not a licence");
+            DMLicense.CreateExpiredLicense(Program);
+            Assert.False(File.Exists(PPLicenseFile));
+            Assert.Equal("ABCD-1234", StoredCode());
+
             new DorleRaApp().RemoveLicenseCommand();
             Assert.Null(StoredCode());
 
@@ -49,14 +54,14 @@ namespace DorleRa.Tests
         public void ClosingAFloatingSeatFromItsCertificateAsksTheServerQuietly()
         {
             DMLicense.Load(Program);
-            Directory.CreateDirectory(Path.GetDirectoryName(DMLicense.pp.sAppDataFloatingLicense));
-            File.WriteAllText(DMLicense.pp.sAppDataFloatingLicense, "<Certificate />");
+            WriteFile(DMLicense.pp.sAppDataFloatingLicense, "<Certificate />");
             using (var dialogs = new Dialogs())
             {
-                DMLicense.CloseNetworkSession(Program, false);
+                new DorleRaApp().Terminate();
                 Assert.Empty(dialogs.Seen);
             }
             Assert.Null(DMLicense.session);
+            Assert.False(File.Exists(DMLicense.pp.sAppDataFloatingLicense));
         }
     }
 }

@@ -51,6 +51,12 @@ namespace DorleRa.Tests
             }
         }
 
+        protected static void WriteFile(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
         /// <summary>Stores a CryptoLicensing code as an earlier activation would have.</summary>
         protected static void StoreCode(string code)
         {
@@ -139,18 +145,17 @@ namespace DorleRa.Tests
             Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
         }
 
-        public string[] Opened
+        /// <summary>What was opened, once count URLs are in (xdg-open runs on its own), sorted.</summary>
+        public string[] Opened(int count)
         {
-            get
+            string file = Path.Combine(dir, "opened");
+            string[] lines = new string[0];
+            for (int i = 0; i < 100 && lines.Length < count; i++)
             {
-                string file = Path.Combine(dir, "opened");
-                for (int i = 0; i < 50 && !File.Exists(file); i++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
-                System.Threading.Thread.Sleep(100);
-                return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+                System.Threading.Thread.Sleep(50);
+                lines = File.Exists(file) ? File.ReadAllLines(file) : lines;
             }
+            return lines.OrderBy(l => l).ToArray();
         }
 
         public void Dispose()
