@@ -40,13 +40,7 @@ namespace DorleRa
             int nResult = iDefault;
             using (Form form = new Form())
             {
-                //<- An empty program name gives the plain "DorleRa" caption
-                form.Text = ("DorleRa " + sProgramName).TrimEnd();
-                form.FormBorderStyle = FormBorderStyle.FixedDialog;
-                form.StartPosition = FormStartPosition.CenterScreen;
-                form.MinimizeBox = false;
-                form.MaximizeBox = false;
-                form.ShowInTaskbar = false;
+                SetDialogStyle(form, sProgramName);
                 form.AutoSize = true;
                 form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
@@ -100,6 +94,19 @@ namespace DorleRa
                 form.ShowDialog();
             }
             return nResult;
+        }
+
+        /// <summary>
+        /// Caption "DorleRa " + sProgramName (plain "DorleRa" when empty) and a fixed, centred dialog.
+        /// </summary>
+        internal static void SetDialogStyle(Form form, string sProgramName)
+        {
+            form.Text = ("DorleRa " + sProgramName).TrimEnd();
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.StartPosition = FormStartPosition.CenterScreen;
+            form.MinimizeBox = false;
+            form.MaximizeBox = false;
+            form.ShowInTaskbar = false;
         }
 
         public static void EmailTaskDialog(string sMainInstruction, string sContent, string sSubject, string sBody)

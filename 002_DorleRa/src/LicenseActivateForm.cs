@@ -17,12 +17,7 @@ namespace DorleRa
 
         public LicenseActivateForm(string sProgramName)
         {
-            Text = "DorleRa " + sProgramName;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
-            MinimizeBox = false;
-            MaximizeBox = false;
-            ShowInTaskbar = false;
+            DMUtil.SetDialogStyle(this, sProgramName);
             ClientSize = new Size(420, 150);
 
             textLicenseCode = AddField("License ID:", "textLicenseCode", 15);

@@ -12,12 +12,7 @@ namespace DorleRa
     {
         public LicenseForm(string sProgramName, DateTime dtReleaseDate)
         {
-            Text = "DorleRa " + sProgramName;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
-            MinimizeBox = false;
-            MaximizeBox = false;
-            ShowInTaskbar = false;
+            DMUtil.SetDialogStyle(this, sProgramName);
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
