@@ -1803,7 +1803,7 @@ namespace DorleRa
                 if (cl.Status == LogicNP.CryptoLicensing.LicenseStatus.BadCode)
                 {
                     DMUtil.EmailTaskDialog(sProgramName, "Invalid License ID", "The license ID that was entered is not valid.",
-                            "My license ID is invalid.\n\nLicense ID: " + sLicense);
+                            "Invalid License ID", "My license ID is invalid.\n\nLicense ID: " + sLicense);
                     
                     textLicenseCode.Focus();
                     textLicenseCode.SelectAll();
@@ -1811,7 +1811,7 @@ namespace DorleRa
                 else
                 {
                     DMUtil.EmailTaskDialog(sProgramName, "License Error", "There was an error with the license ID that was entered.\n\nError Code: " + cl.Status,
-                            "My license ID is invalid.\n\nError Code: " + cl.Status + "\n\nLicense ID: " + sLicense);
+                            "License Error", "My license ID is invalid.\n\nError Code: " + cl.Status + "\n\nLicense ID: " + sLicense);
                 }
 				// A rejected code is rolled back by saving the previous one.
 				cl.LicenseCode = sPrevious;
@@ -1825,7 +1825,7 @@ namespace DorleRa
             if (!bLoaded)
             {
                 DMUtil.EmailTaskDialog(sProgramName, "License Loading Error", "There was an error loading the license.\n\nError Code: " + cl.Status,
-                    "There was an error loading my license.\n\nError Code: " + cl.Status + "\n\nLicense ID: " + sLicense);
+                    "License Loading Error", "There was an error loading my license.\n\nError Code: " + cl.Status + "\n\nLicense ID: " + sLicense);
             }
         }
 

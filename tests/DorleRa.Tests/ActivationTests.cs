@@ -21,6 +21,11 @@ namespace DorleRa.Tests
             Assert.Contains("Copy your license ID from the email we sent to this dialog box.", dialogs.Seen[1]);
             Assert.Null(StoredCode());
 
+            dialogs = Activate(Dialogs.Type("textLicenseCode", "NEW CODE", "Activate"), Dialogs.Click("Close"), Dialogs.Click("Close"), Dialogs.Click("Cancel"));
+            Assert.Contains("Invalid License ID\nThe license ID that was entered is not valid.", dialogs.Seen[1]);
+            Assert.Contains("License Loading Error\nThere was an error loading the license.", dialogs.Seen[2]);
+            Assert.Null(StoredCode());
+
             StoreCode("EARLIER-CODE");
             dialogs = Activate(Dialogs.Type("textLicenseCode", "NEW CODE", "Activate"), Dialogs.Click("Close"), Dialogs.Click("Cancel"));
             Assert.Contains("Invalid License ID", dialogs.Seen[1]);
