@@ -2076,8 +2076,7 @@ namespace DorleRa
                 }
             }
 
-            Autodesk.AutoCAD.EditorInput.Editor oEd = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
-            oEd.WriteMessage("\nProtection Plus license not in use.");
+            Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nProtection Plus license not in use.");
         }
 
 		#endregion //<- End Main Functions
